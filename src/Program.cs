@@ -87,8 +87,8 @@ namespace de_rentarix_dedundancio
                 HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(UpdateInfoURL);
                 // This call blocks until the server answers, and it runs before any file is
                 // scanned.
-                HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-                StreamReader streamReader = new StreamReader(httpWebResponse.GetResponseStream());
+                using HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+                using StreamReader streamReader = new StreamReader(httpWebResponse.GetResponseStream());
                 string output = streamReader.ReadToEnd();
                 // Captures the numeric key (group 1) and the text after the tool name (group 2)
                 // from each matching entry; only group 1 is compared.
@@ -168,6 +168,8 @@ namespace de_rentarix_dedundancio
 
                 while ((value = reader.ReadLine()) != null)
                 {
+                    // A blank line would add an empty alternative that matches every path.
+                    if (value.Trim().Length == 0) continue;
                     if (first == true) { sb.Append(value.Trim()); first = false;}
                     else { sb.Append("|" + value.Trim());}
                 }
@@ -175,6 +177,8 @@ namespace de_rentarix_dedundancio
             // Backslashes are doubled so Windows path separators match literally; other regex
             // characters in the lines keep their regex meaning.
             ExcludeFilesPregPatternString = sb.ToString().Replace(@"\", @"\\");
+            // A list without patterns excludes nothing.
+            useExcludeList = sb.Length > 0;
         }
 
         /// <summary>
@@ -600,13 +604,19 @@ namespace de_rentarix_dedundancio
             // Process the list of files found in the directory.
             try
             {
-                // A failure on one file stops the remaining files in this directory, but the
-                // subdirectories are still visited.
+                // A failure on one file is reported and the remaining files are still processed.
                 string[] fileEntries = Directory.GetFiles(targetDirectory);
                 foreach (string fileName in fileEntries)
                 {
                     CurrentFileName = fileName;
-                    processFile(CurrentFileName);
+                    try
+                    {
+                        processFile(CurrentFileName);
+                    }
+                    catch (Exception ex)
+                    {
+                        Console.WriteLine("Exception processing file " + CurrentFileName + " : " + ex.Message);
+                    }
                 }
             }
             catch (Exception ex)

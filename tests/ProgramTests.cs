@@ -123,6 +123,17 @@ namespace Dedundancio.Tests
             Assert.True(File.Exists(original));
             Assert.False(File.Exists(copy));
             Assert.Contains("1 doubles removed", output);
+
+            // Files that can't be read don't stop the rest of their folder; with two of them, the
+            // count shows it in any listing order.
+            string other = Path.Combine(root, "other");
+            MakeFile("other/original.txt", "again");
+            string otherCopy = MakeFile("other/sub/copy.txt", "again");
+            File.CreateSymbolicLink(Path.Combine(other, "sub", "broken1"), Path.Combine(root, "missing"));
+            File.CreateSymbolicLink(Path.Combine(other, "sub", "broken2"), Path.Combine(root, "missing"));
+            output = Run("-startdir={" + other + "}", "-r", "-rm_doubles");
+            Assert.False(File.Exists(otherCopy));
+            Assert.Contains("4 files processed", output);
         }
 
         [Fact]
@@ -183,13 +194,17 @@ namespace Dedundancio.Tests
             MakeFile("scan/keep.txt", "keep");
             MakeFile("scan/skip_me.txt", "skip");
             MakeFile("scan/skipped_dir/inner.txt", "inner");
-            string list = MakeFile("exclude.txt", "skip_me\nskipped_dir");
+            string list = MakeFile("exclude.txt", "skip_me\n\nskipped_dir\n");
 
             string output = Run("-exclude_list_file={" + list + "}", "-startdir={" + scan + "}", "-r", "-report_level=all");
             Assert.Contains(Path.Combine(scan, "skip_me.txt") + " [excluded]", output);
             Assert.Contains(Path.Combine(scan, "skipped_dir") + " [excluded]", output);
             Assert.DoesNotContain("inner.txt", output);
             Assert.Contains("1 files processed", output);
+
+            string empty = MakeFile("empty_exclude.txt", "");
+            output = Run("-exclude_list_file={" + empty + "}", "-startdir={" + scan + "}", "-r");
+            Assert.Contains("3 files processed", output);
 
             output = Run("-exclude_list_file={" + Path.Combine(root, "missing.txt") + "}", "-startdir={" + scan + "}");
             Assert.Contains("Exclude file does not exist or is empty!", output);
