@@ -421,16 +421,15 @@ namespace de_rentarix_dedundancio
         /// The first file seen with a given hash is registered as the original and reports false;
         /// every later file with that hash reports true and gets the original's entry.
         /// </summary>
-        private static Boolean isDouble(String FileName, out String ExistingFileName, out String Hashhh, out FileMemoryEntry EFE)
+        private static Boolean isDouble(String FileName, out String ExistingFileName, out String Hash, out FileMemoryEntry EFE)
         {
             String HashValue = getFileHash(FileName);
-            Hashhh = HashValue;
+            Hash = HashValue;
 
             if (GlobalFileRegistry.Contains(HashValue))
             {
-                FileMemoryEntry FMS = (FileMemoryEntry)GlobalFileRegistry[HashValue];
-                ExistingFileName = FMS.FileName;
-                EFE = FMS;
+                EFE = (FileMemoryEntry)GlobalFileRegistry[HashValue];
+                ExistingFileName = EFE.FileName;
                 return true;
             }
             else
