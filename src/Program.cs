@@ -785,20 +785,20 @@ namespace de_rentarix_dedundancio
                 // Values are quoted but quotes inside them are written as they are. Times use the
                 // sortable format with "T" replaced by a space, e.g. "2012-05-03 14:07:09".
                 writer.Write("\"" + FileFullName + "\";\"" + FileSize + "\";\"" + FHash + "\";\"" + LastAccessTime.ToString("s").Replace("T", " ") + "\";\"" + LastWriteTime.ToString("s").Replace("T", " ") + "\";\"" + CreationTime.ToString("s").Replace("T", " ") + "\";\"" + FileSameLikeFullName + "\"");
-                String CrezyTime;
+                String SameLikeTime;
 
-                CrezyTime = FileSameLikeLAT.ToString("s").Replace("T", " ");
+                SameLikeTime = FileSameLikeLAT.ToString("s").Replace("T", " ");
                 // This is how DateTime(0) renders, meaning the file has no original.
-                if (CrezyTime == "0001-01-01 00:00:00") CrezyTime = "";
-                writer.Write(";\"" + CrezyTime + "\"");
+                if (SameLikeTime == "0001-01-01 00:00:00") SameLikeTime = "";
+                writer.Write(";\"" + SameLikeTime + "\"");
 
-                CrezyTime = FileSameLikeLWT.ToString("s").Replace("T", " ");
-                if (CrezyTime == "0001-01-01 00:00:00") CrezyTime = "";
-                writer.Write(";\"" + CrezyTime + "\"");
+                SameLikeTime = FileSameLikeLWT.ToString("s").Replace("T", " ");
+                if (SameLikeTime == "0001-01-01 00:00:00") SameLikeTime = "";
+                writer.Write(";\"" + SameLikeTime + "\"");
 
-                CrezyTime = FileSameLikeCT.ToString("s").Replace("T", " ");
-                if (CrezyTime == "0001-01-01 00:00:00") CrezyTime = "";
-                writer.WriteLine(";\"" + CrezyTime + "\"");
+                SameLikeTime = FileSameLikeCT.ToString("s").Replace("T", " ");
+                if (SameLikeTime == "0001-01-01 00:00:00") SameLikeTime = "";
+                writer.WriteLine(";\"" + SameLikeTime + "\"");
             }
         }
 
