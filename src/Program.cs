@@ -75,7 +75,6 @@ namespace de_rentarix_dedundancio
             try
             {
                 // CurrentVersion numerisch machen
-                CheckVersion = CurrentVersion;
                 long CV;
                 String[] CVsplit = CheckVersion.Split('.');
                 if (CVsplit[1].Length == 1) CVsplit[1] = "0" + CVsplit[1];
@@ -96,7 +95,6 @@ namespace de_rentarix_dedundancio
                 MatchCollection matches = regex.Matches(output);
                 foreach (Match match in matches)
                 {
-                    String n = match.Groups[2].Value;
                     long AV = Convert.ToInt64(match.Groups[1].Value);
 
                     // The first entry greater than the running version ends the search.
@@ -363,14 +361,12 @@ namespace de_rentarix_dedundancio
                 {
                     byte[] data;
                     int bytesRead;
-                    long dataRead = 0;
                     byte[] buffer = new byte[4096];
                     long sourceSize = source.Length;
 
                     // One block is read ahead so that the last non-empty block can go to
                     // TransformFinalBlock once the next read returns 0.
                     bytesRead = source.Read(buffer, 0, buffer.Length);
-                    dataRead += bytesRead;
 
                     do
                     {
@@ -381,8 +377,6 @@ namespace de_rentarix_dedundancio
                         buffer = new byte[4096];
                         bytesRead = source.Read(buffer, 0, buffer.Length);
 
-                        dataRead += bytesRead;
-                        
                         if (bytesRead == 0)
                         {
                             // For an empty file both reads return 0 and this call finalizes with
@@ -677,7 +671,7 @@ namespace de_rentarix_dedundancio
                         }
                         catch (IOException ex)
                         {
-                          ConsLine.ConsoleWriteWithColor("\r\n\rError could not access to " + CsvReportFile + ex.Message.ToString() + "\r\n\r\n", ConsoleColor.Red);
+                          ConsLine.ConsoleWriteWithColor("\r\n\rError could not access to " + CsvReportFile + ex.Message + "\r\n\r\n", ConsoleColor.Red);
                           CSVReportOpenOK = false;
                         }
                     }
